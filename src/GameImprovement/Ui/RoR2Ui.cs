@@ -148,7 +148,7 @@ namespace GameImprovement.Ui
             rt.localScale = Vector3.one;
         }
 
-        public static LayoutElement Size(GameObject go, float height, float width)
+        public static LayoutElement Size(GameObject go, float height, float width = -1f)
         {
             var element = go.GetComponent<LayoutElement>();
             if (element == null)
@@ -253,7 +253,7 @@ namespace GameImprovement.Ui
             return row;
         }
 
-        public TMP_InputField Input(Transform parent, string value, float width, UnityAction<string> onEndEdit)
+        public TMP_InputField Input(Transform parent, string value, float width, UnityAction<string> onEndEdit = null)
         {
             var go = RoR2Ui.NewRect("Input", parent);
             var image = go.gameObject.AddComponent<Image>();
