@@ -10,6 +10,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void DifficultyRuleListsApocalypseOnceWithItsStrings()
         {
+            Game.Load();
             RuleCatalog.Init();
             RuleCatalog.Init();
 
@@ -24,6 +25,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void StringsFollowALanguageChange()
         {
+            Game.Load();
             try
             {
                 Language.SetCurrentLanguage("ru");

@@ -27,6 +27,11 @@ namespace LevelCaps.Tests
             RuleCatalog.Init();
         }
 
+        // Loads the plug-in, once, through the static constructor.
+        public static void Load()
+        {
+        }
+
         // A new run on the host, with a TeamManager; an earlier run ends first.
         public static TeamManager StartRun(DifficultyIndex difficulty)
         {

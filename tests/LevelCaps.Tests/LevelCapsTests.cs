@@ -67,6 +67,7 @@ namespace LevelCaps.Tests
 
         private static ulong[] BuildTable(int cap, int vanillaCurveUntil, float levelCostGrowth)
         {
+            Game.Load();
             LevelCapsPlugin.VanillaCurveUntil.Value = vanillaCurveUntil;
             LevelCapsPlugin.LevelCostGrowth.Value = levelCostGrowth;
             try
