@@ -11,7 +11,6 @@ namespace RoR2
 {
     public enum TeamIndex : sbyte
     {
-        None = -1,
         Neutral,
         Player,
         Monster,
@@ -28,7 +27,6 @@ namespace RoR2
         public static ulong hardExpCap;
 
         private readonly ulong[] teamExperience = new ulong[(int)TeamIndex.Count];
-        private readonly uint[] teamLevels = Enumerable.Repeat(1u, (int)TeamIndex.Count).ToArray();
 
         // The game's own values: cap 99, each level 1.55 times as dear as the one before.
         static TeamManager()
@@ -54,21 +52,11 @@ namespace RoR2
             instance = null;
         }
 
-        /// <summary>
-        /// Stores the experience, at most hardExpCap; the level becomes the highest one whose table
-        /// entry it reaches, never above naturalLevelCap.
-        /// </summary>
+        // Stores the experience, at most hardExpCap.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTeamExperience(TeamIndex teamIndex, ulong newExperience)
         {
-            newExperience = Math.Min(newExperience, hardExpCap);
-            teamExperience[(int)teamIndex] = newExperience;
-            uint level = 1;
-            while (level < naturalLevelCap && levelToExperienceTable[level + 1] <= newExperience)
-            {
-                level++;
-            }
-            teamLevels[(int)teamIndex] = level;
+            teamExperience[(int)teamIndex] = Math.Min(newExperience, hardExpCap);
         }
 
         public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
@@ -76,9 +64,18 @@ namespace RoR2
             SetTeamExperience(teamIndex, levelToExperienceTable[Math.Min(newLevel, naturalLevelCap)]);
         }
 
+        /// <summary>
+        /// The highest level whose table entry the team's experience reaches, never above
+        /// naturalLevelCap.
+        /// </summary>
         public uint GetTeamLevel(TeamIndex teamIndex)
         {
-            return teamLevels[(int)teamIndex];
+            uint level = 1;
+            while (level < naturalLevelCap && levelToExperienceTable[level + 1] <= teamExperience[(int)teamIndex])
+            {
+                level++;
+            }
+            return level;
         }
     }
 
@@ -398,7 +395,6 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0,
         BypassBlock = 1 << 1
     }
 
@@ -411,9 +407,9 @@ namespace RoR2
             return itemStacks.TryGetValue(itemDef, out int count) ? count : 0;
         }
 
-        public void GiveItem(ItemDef itemDef, int count = 1)
+        public void GiveItem(ItemDef itemDef)
         {
-            itemStacks[itemDef] = GetItemCount(itemDef) + count;
+            itemStacks[itemDef] = GetItemCount(itemDef) + 1;
         }
     }
 
