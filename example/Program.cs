@@ -73,7 +73,6 @@ namespace LevelCaps.Example
             monster.levelDamage = 8f;
             monster.baseRegen = 0.6f;
             monster.levelRegen = 0.12f;
-            monster.baseArmor = 20f;
             monster.levelArmor = 1f;
             monster.baseAttackSpeed = 1f;
             monster.baseMoveSpeed = 5f;

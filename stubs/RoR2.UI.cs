@@ -16,7 +16,8 @@ namespace RoR2.UI
         public GameObject exitGameButton;
         private GameObject submenuObject = null;
 
-        // What the game's prefab holds: the panels, and the menu's buttons with the exit one last.
+        // What the game's prefab holds: the panels, and the menu's exit button, whose label carries
+        // its token and the game's font and whose action quits the game.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Awake()
         {
@@ -24,9 +25,14 @@ namespace RoR2.UI
             pausePanel = Panel("PausePanel", rootPanel);
             gameMenuPanel = Panel("GameMenuPanel", rootPanel);
             mainPanel = Panel("MainPanel", gameMenuPanel);
-            MenuButton("GenericMenuButton (Resume)", "PAUSE_RESUME").onClick.AddListener(() => Destroy(gameObject));
-            exitGameButton = MenuButton("GenericMenuButton (Quit)", "PAUSE_QUIT_GAME").gameObject;
+            exitGameButton = new GameObject("GenericMenuButton (Quit)", typeof(RectTransform), typeof(Button), typeof(LayoutElement));
+            exitGameButton.transform.SetParent(mainPanel, false);
             exitGameButton.GetComponent<Button>().onClick.AddListener(Application.Quit);
+            var label = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI), typeof(LanguageTextMeshController));
+            label.transform.SetParent(exitGameButton.transform, false);
+            label.GetComponent<LanguageTextMeshController>().token = "PAUSE_QUIT_GAME";
+            label.GetComponent<TextMeshProUGUI>().text = Language.GetString("PAUSE_QUIT_GAME");
+            label.GetComponent<TextMeshProUGUI>().font = new TMP_FontAsset();
         }
 
         // Once a submenu is gone, the main panel shows again.
@@ -43,18 +49,6 @@ namespace RoR2.UI
             var panel = new GameObject(name, typeof(RectTransform));
             panel.transform.SetParent(parent, false);
             return (RectTransform)panel.transform;
-        }
-
-        private Button MenuButton(string name, string token)
-        {
-            var button = new GameObject(name, typeof(RectTransform), typeof(Button), typeof(LayoutElement));
-            button.transform.SetParent(mainPanel, false);
-            var label = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI), typeof(LanguageTextMeshController));
-            label.transform.SetParent(button.transform, false);
-            label.GetComponent<LanguageTextMeshController>().token = token;
-            label.GetComponent<TextMeshProUGUI>().text = Language.GetString(token);
-            label.GetComponent<TextMeshProUGUI>().font = new TMP_FontAsset();
-            return button.GetComponent<Button>();
         }
     }
 

@@ -47,11 +47,6 @@ namespace RoR2
             instance = this;
         }
 
-        private void OnDestroy()
-        {
-            instance = null;
-        }
-
         // Stores the experience, at most hardExpCap.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTeamExperience(TeamIndex teamIndex, ulong newExperience)
@@ -290,7 +285,6 @@ namespace RoR2
         public float baseDamage;
         public float baseRegen;
         public float baseMaxShield;
-        public float baseArmor;
         public float baseAttackSpeed;
         public float baseMoveSpeed;
 
@@ -314,8 +308,6 @@ namespace RoR2
 
         public float maxShield { get; private set; }
 
-        public float armor { get; private set; }
-
         public float attackSpeed { get; private set; }
 
         public float moveSpeed { get; private set; }
@@ -338,7 +330,6 @@ namespace RoR2
             damage = baseDamage + levelDamage * levels;
             regen = baseRegen + levelRegen * levels;
             maxShield = baseMaxShield + levelMaxShield * levels;
-            armor = baseArmor + levelArmor * levels;
             attackSpeed = baseAttackSpeed;
             moveSpeed = baseMoveSpeed;
         }

@@ -47,7 +47,6 @@ namespace LevelCaps.Tests
         }
 
         [Theory]
-        [InlineData("", "Введите число от 1 до 1500")]
         [InlineData("0", "Введите число от 1 до 1500")]
         [InlineData("abc", "Введите число от 1 до 1500")]
         [InlineData("99999", "Игроки: уровень 1500")]

@@ -42,7 +42,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void EnemiesGetFasterAndPlayersRegenIsHalved()
         {
-            Game.StartApocalypse();
+            Game.StartRun(Apocalypse.Index);
 
             foreach (TeamIndex team in new[] { TeamIndex.Monster, TeamIndex.Lunar, TeamIndex.Void })
             {
@@ -56,7 +56,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void OnlyEnemiesAndPositivePlayerRegenCount()
         {
-            Game.StartApocalypse();
+            Game.StartRun(Apocalypse.Index);
 
             foreach (TeamIndex team in new[] { TeamIndex.Player, TeamIndex.Neutral })
             {
@@ -93,7 +93,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void EnemyHitsPierceTheBlockByTheDifficultysChance()
         {
-            Game.StartApocalypse();
+            Game.StartRun(Apocalypse.Index);
             CharacterBody monster = Game.Spawn(TeamIndex.Monster, 1f);
             CharacterBody bear = Game.Spawn(TeamIndex.Player, 1f, body => body.inventory.GiveItem(RoR2Content.Items.Bear));
             CharacterBody voidBear = Game.Spawn(TeamIndex.Player, 1f, body => body.AddBuff(DLC1Content.Buffs.BearVoidReady));

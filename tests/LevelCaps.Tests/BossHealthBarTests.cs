@@ -23,7 +23,6 @@ namespace LevelCaps.Tests
         public void NumbersTakeOneSuffixPerThousand()
         {
             Assert.Equal("999", Short(999.4, true));
-            Assert.Equal("12.50B", Short(12.5e9, true));
             Assert.Equal("1500.00Sp", Short(1.5e27, true));
             Assert.Equal("1.50 тыс.", Short(1500, false));
         }

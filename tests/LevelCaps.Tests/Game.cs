@@ -45,11 +45,6 @@ namespace LevelCaps.Tests
             return teams;
         }
 
-        public static TeamManager StartApocalypse()
-        {
-            return StartRun(Apocalypse.Index);
-        }
-
         // A body with base stats, started: 1000 health, attack speed 1, move speed 7, regen 1.
         public static CharacterBody Spawn(TeamIndex team, float level, Action<CharacterBody> setup = null)
         {

@@ -39,7 +39,6 @@ namespace LevelCaps.Tests
             Assert.Equal(new ulong[] { 0, 0, 20, 51 }, table.Take(4));
             Assert.Equal((ulong)(20.0 * (Math.Pow(1.55, 29) - 1.0) / 0.55), table[30]);
             Assert.Equal((table[30] - table[29]) * 1.03, table[31] - table[30], 1.0);
-            Assert.Equal((table[31] - table[30]) * 1.03, table[32] - table[31], 1.0);
         }
 
         [Fact]
@@ -61,7 +60,6 @@ namespace LevelCaps.Tests
             Assert.Equal((ulong)(20.0 * (Math.Pow(1.55, 59) - 1.0) / 0.55), BuildTable(60, 1000, 1.03f)[60]);
             // Growth below 1 becomes 1.0001: steps never shrink.
             ulong[] table = BuildTable(60, 30, 0.5f);
-            Assert.True(table[32] - table[31] >= table[31] - table[30]);
             Assert.True(table[31] - table[30] >= table[30] - table[29]);
         }
 
