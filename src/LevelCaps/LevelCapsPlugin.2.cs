@@ -135,9 +135,9 @@ namespace LevelCaps
         {
             // Indexed by level, so it has cap+1 entries, and entries 0 and 1 stay 0.
             ulong[] table = new ulong[cap + 1];
-            // The vanilla part is clamped to [2, cap], so a config of 0 or above the cap still
-            // gives a valid range.
-            int vanilla = Math.Max(2, Math.Min(cap, VanillaCurveUntil.Value));
+            // The vanilla part is clamped to [2, cap] and to 94, the last level whose vanilla total
+            // fits a ulong, so a config of 0 or above the cap still gives a valid range.
+            int vanilla = Math.Max(2, Math.Min(Math.Min(cap, 94), VanillaCurveUntil.Value));
             // Growth is held above 1, so steps never shrink and a config of 1 or less cannot
             // flatten the curve.
             double growth = Math.Max(1.0001, LevelCostGrowth.Value);

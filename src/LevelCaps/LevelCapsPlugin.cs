@@ -165,8 +165,9 @@ namespace LevelCaps
         {
             // The index is the level. Entries 0 and 1 stay 0 and table[cap] is the last entry.
             ulong[] table = new ulong[cap + 1];
-            // knee is clamped into 2..cap. growth is at least 1.0001, so steps never shrink.
-            int knee = Math.Max(2, Math.Min(cap, VanillaCurveUntil.Value));
+            // knee is clamped into 2..cap and to 94, the last level whose vanilla total fits a
+            // ulong. growth is at least 1.0001, so steps never shrink.
+            int knee = Math.Max(2, Math.Min(Math.Min(cap, 94), VanillaCurveUntil.Value));
             double growth = Math.Max(1.0001, LevelCostGrowth.Value);
 
             for (int level = 2; level <= knee; level++)
