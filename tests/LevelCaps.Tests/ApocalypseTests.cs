@@ -42,6 +42,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void EnemiesGetFasterAndPlayersRegenIsHalved()
         {
+            Game.Load();
             Game.StartRun(Apocalypse.Index);
 
             foreach (TeamIndex team in new[] { TeamIndex.Monster, TeamIndex.Lunar, TeamIndex.Void })
@@ -56,6 +57,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void OnlyEnemiesAndPositivePlayerRegenCount()
         {
+            Game.Load();
             Game.StartRun(Apocalypse.Index);
 
             foreach (TeamIndex team in new[] { TeamIndex.Player, TeamIndex.Neutral })
@@ -93,6 +95,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void EnemyHitsPierceTheBlockByTheDifficultysChance()
         {
+            Game.Load();
             Game.StartRun(Apocalypse.Index);
             CharacterBody monster = Game.Spawn(TeamIndex.Monster, 1f);
             CharacterBody bear = Game.Spawn(TeamIndex.Player, 1f, body => body.inventory.GiveItem(RoR2Content.Items.Bear));

@@ -9,6 +9,7 @@ namespace LevelCaps.Tests
         [Fact]
         public void ApocalypseScalesEnemyGainsPerLevel()
         {
+            Game.Load();
             Game.StartRun(Apocalypse.Index);
 
             CharacterBody monster = Game.Spawn(TeamIndex.Monster, 10f, body =>
