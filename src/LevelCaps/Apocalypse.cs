@@ -16,10 +16,10 @@ namespace LevelCaps
         public const string DescriptionToken = "LEVELCAPS_DIFFICULTY_APOCALYPSE_DESCRIPTION";
 
         /// <summary>
-        /// Stays -1 until AddDifficulty succeeds. Active checks for it, so nothing applies if
+        /// Stays Invalid until AddDifficulty succeeds. Active checks for it, so nothing applies if
         /// adding failed.
         /// </summary>
-        public static DifficultyIndex Index = (DifficultyIndex)(-1);
+        public static DifficultyIndex Index = DifficultyIndex.Invalid;
         private static DifficultyDef def;
 
         public const float ScalingValue = 4f;
@@ -82,19 +82,19 @@ namespace LevelCaps
                 prefix: new HarmonyMethod(typeof(Apocalypse), nameof(TakeDamagePrefix)));
         }
 
-        public static bool Active => (int)Index != -1 && Run.instance != null && Run.instance.selectedDifficulty == Index;
+        public static bool Active => Index != DifficultyIndex.Invalid && Run.instance != null && Run.instance.selectedDifficulty == Index;
 
         // Добавляем «Апокалипсис» в таблицу сложностей.
         private static void AddDifficulty()
         {
             FieldInfo field = AccessTools.Field(typeof(DifficultyCatalog), "difficultyDefs");
             DifficultyDef[] original = (DifficultyDef[])field.GetValue(null);
-            DifficultyDef proviory = original[2];
+            DifficultyDef monsoon = original[(int)DifficultyIndex.Hard];
 
             def = new DifficultyDef(
                 ScalingValue,
                 NameToken,
-                proviory.iconPath,
+                monsoon.iconPath,
                 DescriptionToken,
                 new Color(0.55f, 0.05f, 0.1f),
                 "apoc",
