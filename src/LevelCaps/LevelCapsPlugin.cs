@@ -228,7 +228,7 @@ namespace LevelCaps
             {
                 // Min keeps a lock above the table within bounds. The lock is ignored if Apply
                 // failed and the table is null.
-                newExperience = experienceTable[System.Math.Min(monsterLevelLock, (uint)(experienceTable.Length - 1))];
+                newExperience = experienceTable[Math.Min(monsterLevelLock, (uint)(experienceTable.Length - 1))];
             }
         }
 
@@ -243,12 +243,11 @@ namespace LevelCaps
             }
             try
             {
-                var pauseScreen = __instance;
                 GameImprovement.Ui.RoR2Ui.AddPauseButton(
-                    pauseScreen,
+                    __instance,
                     "LevelCapsAdminButton",
                     "Админ: уровни",
-                    () => AdminMenu.Open(pauseScreen));
+                    () => AdminMenu.Open(__instance));
             }
             catch (Exception e)
             {
