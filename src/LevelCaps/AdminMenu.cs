@@ -42,7 +42,7 @@ namespace LevelCaps
             // Игроки.
             playerNow = menu.Text(menu.box, "", 24f, TextAlignmentOptions.BottomLeft, RoR2Ui.HeaderText);
             RoR2Ui.Size(playerNow.gameObject, height: 40f);
-            var playerRow = menu.Row(menu.box, 46f);
+            var playerRow = menu.Row(menu.box, Submenu.ButtonHeight);
             playerInput = menu.Input(playerRow, "100", 200f);
             menu.Button(playerRow, "Поставить игрокам", () =>
             {
@@ -59,7 +59,7 @@ namespace LevelCaps
             // Враги.
             monsterNow = menu.Text(menu.box, "", 24f, TextAlignmentOptions.BottomLeft, RoR2Ui.HeaderText);
             RoR2Ui.Size(monsterNow.gameObject, height: 40f);
-            var monsterRow = menu.Row(menu.box, 46f);
+            var monsterRow = menu.Row(menu.box, Submenu.ButtonHeight);
             monsterInput = menu.Input(monsterRow, "1000", 200f);
             menu.Button(monsterRow, "Поставить и зафиксировать", () =>
             {
@@ -71,7 +71,7 @@ namespace LevelCaps
                 LevelCapsPlugin.LockMonsterLevel(level);
                 status.text = $"Враги: уровень {TeamManager.instance.GetTeamLevel(TeamIndex.Monster)}, зафиксирован";
             });
-            var unlockRow = menu.Row(menu.box, 46f);
+            var unlockRow = menu.Row(menu.box, Submenu.ButtonHeight);
             // Update shows this button only while the monster level is locked.
             unlockButton = menu.Button(unlockRow, "Снять фиксацию (уровень врагов снова растёт со временем)", () =>
             {
@@ -86,7 +86,7 @@ namespace LevelCaps
 
             var spacer = RoR2Ui.NewRect("Spacer", menu.box);
             spacer.gameObject.AddComponent<LayoutElement>().flexibleHeight = 1f;
-            var backRow = menu.Row(menu.box, 46f);
+            var backRow = menu.Row(menu.box, Submenu.ButtonHeight);
             menu.Button(backRow, "Назад", () => menu.Close());
         }
 
