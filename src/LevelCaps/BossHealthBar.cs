@@ -70,10 +70,10 @@ namespace LevelCaps
         {
             // Starting at 0 means a squad whose members are all dead or have no body reports no
             // block, and the block part is left out.
-            float total = 0f;
+            float largest = 0f;
             if (group.combatSquad == null)
             {
-                return total;
+                return largest;
             }
 
             foreach (var member in group.combatSquad.readOnlyMembersList)
@@ -81,10 +81,10 @@ namespace LevelCaps
                 var body = member != null ? member.GetBody() : null;
                 if (body != null && body.healthComponent != null && body.healthComponent.alive)
                 {
-                    total = Math.Max(total, HighLevelMonsters.GetBlock(body));
+                    largest = Math.Max(largest, HighLevelMonsters.GetBlock(body));
                 }
             }
-            return total;
+            return largest;
         }
 
         private static string Short(double value, bool english)
